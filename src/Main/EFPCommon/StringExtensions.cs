@@ -1,0 +1,10 @@
+namespace Syvetix.EFP.EFPCommon
+{
+	public static class StringExtensions
+	{
+		public static bool IsNullOrWhiteSpace(this string value)
+		{
+			return string.IsNullOrWhiteSpace(value);
+		}
+	}
+}
