@@ -27,11 +27,11 @@ namespace Syvetix.EFP.Tests
 			}
 		}
 
-		// A submitter company "1" with the given columns, and the companies "1" and "2".
-		private static DataSet Companies(string submitterColumns = "CompanyName", params object[] submitterValues)
+		// A submitter company "1" with the given columns, if any, and the companies "1" and "2".
+		private static DataSet Companies(string submitterColumns = null, params object[] submitterValues)
 		{
 			var dataSet = new DataSet();
-			AddTable(dataSet, "Submitter", "CompanyID," + submitterColumns, new object[] { "1" }.Concat(submitterValues.Length == 0 ? new object[] { "Harbor Lane Bakery" } : submitterValues).ToArray());
+			AddTable(dataSet, "Submitter", submitterColumns == null ? "CompanyID" : "CompanyID," + submitterColumns, new object[] { "1" }.Concat(submitterValues).ToArray());
 			AddTable(dataSet, "Companies", "CompanyID,CompanyName", new object[] { "1", "Harbor Lane Bakery" }, new object[] { "2", "Orchard Street Cafe" });
 			return dataSet;
 		}
