@@ -66,6 +66,7 @@ namespace Syvetix.EFP.Tests
 			AddTable(dataSet, "Worksites", "CompanyID,WorksiteID,WorksiteName", new object[] { "1", "W1", "Main plant" }, new object[] { "2", "W2", "Kiosk" });
 			AddTable(dataSet, "EncryptedFields", "FieldName,EncryptedValue", new object[] { "SSN", "x9f3" });
 			AddTable(dataSet, "EParameters", "Name,DataType,Value", new object[] { "TestFile", "bool", "1" });
+			AddTable(dataSet, "CompaniesForState", "CompanyID,State,StateEmployerID", new object[] { "1", "NY", "45-67890" }, new object[] { "2", "NJ", "99-11111" });
 
 			var companies = Run(dataSet, "US", "W-2").Elements("Company").ToList();
 
@@ -85,6 +86,8 @@ namespace Syvetix.EFP.Tests
 			Assert.Equal("W2", companies[1].Element("Worksites").Element("Worksite").Attribute("WorksiteID").Value);
 			Assert.Null(companies[1].Element("EncryptedFields"));
 			Assert.Null(companies[1].Element("EParameters"));
+			Assert.Equal(new[] { "NY", "NJ" }, companies.Select(c => c.Descendants("CompanyStateW2Info").Single().Attribute("State").Value));
+			Assert.Equal("99-11111", Value(companies[1].Element("CompanyStateW2Info"), "StateEmployerID"));
 		}
 
 		[Fact]
@@ -227,15 +230,16 @@ namespace Syvetix.EFP.Tests
 		{
 			var dataSet = Companies();
 			AddTable(dataSet, "Recipients", "CompanyID,RecipientID,LastName", new object[] { "1", "R1", "Tremblay" });
-			AddTable(dataSet, "RecipientRL1s", "CompanyID,RecipientID,rl1SlipNumber,rl1IsPrimary,rl1BoxA,rl1AdditionalInfo1Code,rl1AdditionalInfo1", new object[] { "1", "R1", "5001", "1", 45000m, "L-8", 250m });
+			AddTable(dataSet, "RecipientRL1s", "CompanyID,RecipientID,rl1SlipNumber,rl1IsPrimary,rl1BoxA,rl1BoxOCode,rl1BoxO,rl1AdditionalInfo1Code,rl1AdditionalInfo1,rl1AdditionalInfo2Code,rl1AdditionalInfo2",
+				new object[] { "1", "R1", "5001", "1", 45000m, "RZ", 700m, "L-8", 250m, "L-8", 100m });
 
 			var slip = Submitter(Run(dataSet, "CA-QC", "RL-1")).Element("Recipients").Element("Recipient").Element("RL1Slip");
 
 			Assert.Equal("5001", slip.Attribute("rl1SlipNumber").Value);
 			Assert.Equal("1", slip.Attribute("rl1IsPrimary").Value);
 			Assert.Equal("45000.00", Value(slip, "rl1BoxA"));
-			var info = slip.Element("rl1AdditionalInfo1");
-			Assert.Equal(new[] { "L-8", "250.00" }, new[] { info.Attribute("Code").Value, info.Attribute("Value").Value });
+			Assert.Equal(new[] { "RZ", "700.00" }, new[] { slip.Element("rl1BoxO").Attribute("Code").Value, Value(slip, "rl1BoxO") });
+			Assert.Equal(new[] { "L-8:250.00", "L-8:100.00" }, new[] { "rl1AdditionalInfo1", "rl1AdditionalInfo2" }.Select(n => slip.Element(n).Attribute("Code").Value + ":" + Value(slip, n)));
 			Assert.Null(Submitter(Run(dataSet, "CA", "RL-1")).Element("Recipients").Element("Recipient").Element("RL1Slip"));
 		}
 

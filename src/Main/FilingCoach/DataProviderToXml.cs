@@ -283,26 +283,8 @@ namespace Syvetix.EFP
 			}
 			var keysNotToWrite = new List<string> { "CompanyID" };
 			WriteGroupNode(writer, "CompanyStateW2Info", data, keysNotToWrite);
-			if (dataProvider.CompaniesForState().Any())
-			{
-				writer.WriteStartElement("CompanyStateW2Info");
-				foreach (var companyForState in dataProvider.CompaniesForState())
-				{
-					WriteGroupNode(writer, "CompanyStateW2Info", companyForState, keysNotToWrite);
-				}
-				writer.WriteEndElement();
-			}
 
 			WriteGroupNode(writer, "CompanySutaInfo", data, keysNotToWrite);
-			if (dataProvider.CompaniesForState().Any())
-			{
-				writer.WriteStartElement("CompanySutaInfo");
-				foreach (var companyForState in dataProvider.CompaniesForState())
-				{
-					WriteGroupNode(writer, "CompanySutaInfo", companyForState, keysNotToWrite);
-				}
-				writer.WriteEndElement();
-			}
 
 			WriteGroupNode(writer, "CompanyNewHireInfo", data, keysNotToWrite);
 			WriteGroupNode(writer, "CompanyFederalW2Info", data, keysNotToWrite);
@@ -1210,8 +1192,8 @@ namespace Syvetix.EFP
 										writer.WriteAttributeString(key, curVal);
 									}
 								}
-								var customNodes = new Dictionary<string, string>();
-								var customNotes = new Dictionary<string, string>();
+								var customNodes = new List<KeyValuePair<string, string>>();
+								var customNotes = new List<KeyValuePair<string, string>>();
 								foreach (var key in rl1.Keys)
 								{
 									string curVal = GetFormattedString(rl1[key]);
@@ -1221,11 +1203,11 @@ namespace Syvetix.EFP
 										{
 											if (key.Contains("Code"))
 											{
-												string curCode = key.Substring("rl1BoxO".Length);
-												string curValue = GetFormattedString(rl1[key]);
+												string curCode = GetFormattedString(rl1[key]);
+												string curValue = GetFormattedString(rl1[key.Replace("Code", "")]);
 												if (curValue != null)
 												{
-													customNodes.Add(curCode, curValue);
+													customNodes.Add(new KeyValuePair<string, string>(curCode, curValue));
 												}
 											}
 										}
@@ -1237,7 +1219,7 @@ namespace Syvetix.EFP
 												string curValue = GetFormattedString(rl1[key.Replace("Code", "")]);
 												if (curValue != null)
 												{
-													customNotes.Add(curCode, curValue);
+													customNotes.Add(new KeyValuePair<string, string>(curCode, curValue));
 												}
 											}
 										}
@@ -1251,19 +1233,19 @@ namespace Syvetix.EFP
 									}
 								}
 								int counter = 1;
-								foreach (string infoCode in customNodes.Keys)
+								foreach (var info in customNodes)
 								{
 									writer.WriteStartElement("rl1BoxO");
-									writer.WriteAttributeString("Code", infoCode);
-									writer.WriteAttributeString("Value", customNodes[infoCode]);
+									writer.WriteAttributeString("Code", info.Key);
+									writer.WriteAttributeString("Value", info.Value);
 									writer.WriteEndElement();
 								}
 								counter = 1;
-								foreach (string infoCode in customNotes.Keys)
+								foreach (var info in customNotes)
 								{
 									writer.WriteStartElement(string.Format("rl1AdditionalInfo{0}", counter++));
-									writer.WriteAttributeString("Code", infoCode);
-									writer.WriteAttributeString("Value", customNotes[infoCode]);
+									writer.WriteAttributeString("Code", info.Key);
+									writer.WriteAttributeString("Value", info.Value);
 									writer.WriteEndElement();
 								}
 								writer.WriteEndElement();
