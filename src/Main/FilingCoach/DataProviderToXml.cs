@@ -272,11 +272,11 @@ namespace Syvetix.EFP
 				isSubmitter = "1";
 			}
 			var companySpecificColumns = new List<string>() { "CompanyID", "IsSubmitter" };
-			var alternatelyAttributeised = AllDataProviderFields.Where(f => f.XmlDataProviderParentNode == "Company").Select(f => f.Name).ToList();
+			var nodesForCompany = AllDataProviderFields.Where(f => f.XmlDataProviderParentNode == "Company").Select(f => f.Name).ToList();
 			ConvertCompanyFields(data);
 			foreach (string key in data.Keys)
 			{
-				if (!companySpecificColumns.Contains(key) && alternatelyAttributeised.Contains(key))
+				if (!companySpecificColumns.Contains(key) && nodesForCompany.Contains(key))
 				{
 					WriteValueNode(writer, key, data);
 				}
@@ -491,7 +491,7 @@ namespace Syvetix.EFP
 			if (dataProvider.Employees(companyID).Any())
 			{
 				writer.WriteStartElement("Employees");
-				var nodesFor1095CEmployee = AllDataProviderFields.Where(f => f.XmlDataProviderParentNode == "Employee").Select(f => f.Name).ToList();
+				var nodesForEmployee = AllDataProviderFields.Where(f => f.XmlDataProviderParentNode == "Employee").Select(f => f.Name).ToList();
 				var federalEmployees = dataProvider.FederalEmployees(companyID).ToList();
 				foreach (var employee in dataProvider.Employees(companyID))
 				{
@@ -503,7 +503,7 @@ namespace Syvetix.EFP
 					keysNotToWrite = new List<string> { "CompanyID", "EmployeeID" };
 					foreach (var key in employee.Keys)
 					{
-						if (!(keysNotToWrite.Contains(key)) && nodesFor1095CEmployee.Contains(key))
+						if (!(keysNotToWrite.Contains(key)) && nodesForEmployee.Contains(key))
 						{
 							WriteValueNode(writer, key, employee);
 						}
@@ -511,7 +511,7 @@ namespace Syvetix.EFP
 					keysNotToWrite = new List<string> { "CompanyID", "EmployeeID" };
 
 					var nodesForFederalW2 = AllDataProviderFields.Where(f => f.XmlDataProviderParentNode == "FederalW2" && f.Name != "CompanyID" && f.Name != "EmployeeID").Select(f => f.Name).ToList();
-					var nodesFor1095CEmployee1 = AllDataProviderFields.Where(f => f.XmlDataProviderParentNode == "Employee1095C" && f.Name != "CompanyID" && f.Name != "EmployeeID").Select(f => f.Name).ToList();
+					var nodesForEmployee1095C = AllDataProviderFields.Where(f => f.XmlDataProviderParentNode == "Employee1095C" && f.Name != "CompanyID" && f.Name != "EmployeeID").Select(f => f.Name).ToList();
 					foreach (var emFed in federalEmployees.Where(fedEmployee => fedEmployee["EmployeeID"] as string == empID))
 					{
 						if (emFed.Any(k => nodesForFederalW2.Contains(k.Key)))
@@ -548,7 +548,7 @@ namespace Syvetix.EFP
 							writer.WriteEndElement();
 							writer.WriteEndElement();
 						}
-						if (emFed.Any(k => nodesFor1095CEmployee1.Contains(k.Key)))
+						if (emFed.Any(k => nodesForEmployee1095C.Contains(k.Key)))
 						{
 							WriteGroupNode(writer, "Employee1095C", emFed, keysNotToWrite);
 						}
