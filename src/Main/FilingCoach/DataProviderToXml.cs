@@ -577,13 +577,13 @@ namespace Syvetix.EFP
 					localTimer.Stop();
 
 					//for Local other
-					int LocalotherCount = 0;
+					int localOtherCount = 0;
 					Stopwatch localOtherTimer = new Stopwatch();
 					localOtherTimer.Start();
 					foreach (var local in dataProvider.EmployeeForLocalOther(companyID, empID))
 					{
 						WriteGroupNode(writer, "LocalOther", local, keysNotToWrite);
-						LocalotherCount++;
+						localOtherCount++;
 					}
 					localOtherTimer.Stop();
 					if ((jurisdiction == "US") || (jurisdiction == "US-NJ") || jurisdiction == "US-DC")
@@ -646,12 +646,12 @@ namespace Syvetix.EFP
 							}
 							foreach (var key in form1099Misc.Keys)
 							{
-								string curValWe = GetFormattedString(form1099Misc[key]);
+								string curVal = GetFormattedString(form1099Misc[key]);
 								if (!(keysNotToWrite.Contains(key)))
 								{
 									if (checkFields == null || !checkFields.Contains(key))
 									{
-										WriteValueNode(writer, key, curValWe);
+										WriteValueNode(writer, key, curVal);
 									}
 								}
 							}
@@ -771,12 +771,12 @@ namespace Syvetix.EFP
 							}
 							foreach (var key in form1099K.Keys)
 							{
-								string curVal1 = GetFormattedString(form1099K[key]);
+								string curVal = GetFormattedString(form1099K[key]);
 								if (!(keysNotToWrite.Contains(key)))
 								{
 									if (checkFields == null || !checkFields.Contains(key))
 									{
-										WriteValueNode(writer, key, curVal1);
+										WriteValueNode(writer, key, curVal);
 									}
 								}
 							}
@@ -796,12 +796,12 @@ namespace Syvetix.EFP
 							}
 							foreach (var key in form1099R.Keys)
 							{
-								string curVal2 = GetFormattedString(form1099R[key]);
+								string curVal = GetFormattedString(form1099R[key]);
 								if (!(keysNotToWrite.Contains(key)))
 								{
 									if (checkFields == null || !checkFields.Contains(key))
 									{
-										WriteValueNode(writer, key, curVal2);
+										WriteValueNode(writer, key, curVal);
 									}
 								}
 							}
@@ -871,12 +871,12 @@ namespace Syvetix.EFP
 							}
 							foreach (var key in form1099S.Keys)
 							{
-								string curValW2G = GetFormattedString(form1099S[key]);
+								string curVal = GetFormattedString(form1099S[key]);
 								if (!(omitKeys.Contains(key)))
 								{
 									if (checkFields == null || !checkFields.Contains(key))
 									{
-										WriteValueNode(writer, key, curValW2G);
+										WriteValueNode(writer, key, curVal);
 									}
 								}
 							}
