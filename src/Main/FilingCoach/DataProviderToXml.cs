@@ -1051,10 +1051,9 @@ namespace Syvetix.EFP
 									if (key.StartsWith("InfoAmountT4"))
 									{
 										string curCode = key.Substring("InfoAmountT4".Length);
-										string curValue = GetFormattedString(t4[key]);
-										if (curValue != null)
+										if (curVal != null)
 										{
-											customNodes.Add(curCode, curValue);
+											customNodes.Add(curCode, curVal);
 										}
 									}
 									else
@@ -1100,10 +1099,9 @@ namespace Syvetix.EFP
 									if (key.StartsWith("InfoAmountT4A"))
 									{
 										string curCode = key.Substring("InfoAmountT4A".Length);
-										string curValue = GetFormattedString(t4A[key]);
-										if (curValue != null)
+										if (curVal != null)
 										{
-											customNodes.Add(curCode, curValue);
+											customNodes.Add(curCode, curVal);
 										}
 									}
 									else
@@ -1147,10 +1145,9 @@ namespace Syvetix.EFP
 									if (key.StartsWith("InfoAmountT5"))
 									{
 										string curCode = key.Substring("InfoAmountT5".Length);
-										string curValue = GetFormattedString(t5[key]);
-										if (curValue != null)
+										if (curVal != null)
 										{
-											customNodes.Add(curCode, curValue);
+											customNodes.Add(curCode, curVal);
 										}
 									}
 									else
