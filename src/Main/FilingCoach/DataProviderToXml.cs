@@ -329,7 +329,7 @@ namespace Syvetix.EFP
 				}
 				writer.WriteEndElement();
 			}
-			if ((jurisdiction == ("US") || jurisdiction == ("US-NJ")) || jurisdiction == "US-DC")
+			if (jurisdiction == "US" || jurisdiction == "US-NJ" || jurisdiction == "US-DC")
 			{
 				if (type == "1095-C")
 				{
